@@ -1558,7 +1558,7 @@ public class MigrationForm : UserControl
         var profile = _mainForm.CurrentProfile;
         // Counted by kind as in step 12: modifier items versus items placed in combination groups.
         var modificadores = _lastReport.Items.Count(i => i.EntityKind == CatalogEntityKind.ArticuloModificador);
-        var combinados = _lastReport.Items.Count(i => i.EntityKind == CatalogEntityKind.ArticuloGrupoCombinado);
+        var combinados = _lastReport.Items.Count(i => i.EntityKind == CatalogEntityKind.GrupoCombinadoArticulo);
         txtLog.Text =
             $"Vista previa artículos · Local {_lastReport.CodigoLocal} → Empresa {_lastReport.GartatroEmpresa} / " +
             $"Restaurante {profile.GartatroRestaurante}: {modificadores} modificador(es), {combinados} artículo(s) en grupo combinado.";
@@ -2527,7 +2527,7 @@ public class MigrationForm : UserControl
             {
                 new MigrationSummarySection(
                     stepTitle,
-                    summaryText.Replace(Environment.NewLine, " · ", StringComparison.Ordinal),
+                    summaryText.Replace(Environment.NewLine, " · "),
                     _lastReport)
             });
         if (!string.IsNullOrWhiteSpace(summaryPath))
@@ -2781,7 +2781,7 @@ public class MigrationForm : UserControl
         // Repeats until no "__" remains, because one Replace turns "____" only into "__".
         while (sanitized.Contains("__", StringComparison.Ordinal))
         {
-            sanitized = sanitized.Replace("__", "_", StringComparison.Ordinal);
+            sanitized = sanitized.Replace("__", "_");
         }
 
         return sanitized.Trim('_');

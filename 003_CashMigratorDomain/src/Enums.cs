@@ -28,7 +28,15 @@ public enum MigrationItemStatus
     Updated,
     Skipped,
     Failed,
-    ManualCompleted
+    ManualCompleted,
+    Error = Failed,
+    Failure = Failed,
+    Invalid = Failed,
+    ReviewRequired = Failed,
+    DryRun = Simulated,
+    Planned = Simulated,
+    Prepared = Simulated,
+    WouldCreate = Simulated
 }
 
 /// <summary>
@@ -40,7 +48,11 @@ public enum MigrationRunStatus
     Running,
     Completed,
     Failed,
-    Cancelled
+    Cancelled,
+    Succeeded = Completed,
+    CompletedWithErrors = Failed,
+    CompletedWithWarnings = Failed,
+    Faulted = Failed
 }
 
 public enum ApiCapabilityStatus
@@ -49,7 +61,8 @@ public enum ApiCapabilityStatus
     ReadOnly,
     Missing,
     SemanticsUnknown,
-    Failed
+    Failed,
+    Unknown = SemanticsUnknown
 }
 
 public enum CatalogEntityKind
@@ -89,5 +102,20 @@ public enum CatalogEntityKind
     ConfigCabeceraPieTicket,
     ImpresoraFisica,
     TipoPlatoImpresora,
-    CentroNegocio
+    CentroNegocio,
+    Seccion = SeccionVenta,
+    CodigoEAN = CodigoEan,
+    TipoClientePos = TipoCliente,
+    CondicionesPago = GrupoTarifas,
+    GruposModificadores = GrupoModificador,
+    ModificadorArticulo = GrupoModificadorDesglose,
+    ArticuloModificador = GrupoModificadorDesglose,
+    SubfamiliaModificadorLink = SubfamiliaGrupoModificador,
+    ArticuloEnGrupoCombinado = GrupoCombinadoArticulo,
+    CombinadoArticulo = GrupoCombinadoArticulo,
+    MenuArticuloEnGrupoCombinado = ArticuloGrupoCombinado,
+    TipoCombinadoArticulo = ArticuloTipoCombinado,
+    CombinadoConfiguracion = ArticuloTipoCombinado,
+    FormatoDefinicion = Formato,
+    ArticuloFormatoAsignacion = ArticuloFormato
 }

@@ -2,13 +2,6 @@ using System.Collections.Generic;
 
 namespace CashMigrator.Domain;
 
-/// <summary>Who is migrating: controls which toggles apply (<see cref="MigrationProfile.AllowWriteProbe"/> is meaningful only for Pilot).</summary>
-public enum MigrationEnvironment
-{
-    Production = 0,
-    Pilot = 1,
-}
-
 /// <summary>
 /// Configuracion de conexion y ejecucion de la migracion de catalogos.
 /// </summary>
@@ -70,11 +63,11 @@ public sealed class MigrationProfile
     /// <summary>True por defecto: se simulan POST/PUT salvo que el usuario quite el check.</summary>
     public bool SimulationMode { get; set; } = true;
 
-    /// <summary>Pilot test tenant: enables the low-risk Gartatro write probe.</summary>
+    /// <summary>Test tenant: enables the low-risk Gartatro write probe.</summary>
     public bool AllowWriteProbe { get; set; }
 
     /// <summary>
-    /// Defaults to Production, so the write probe stays off unless Pilot is chosen.
+    /// Defaults to Production, so the write probe stays off unless Test is chosen.
     /// </summary>
     public MigrationEnvironment Environment { get; set; } = MigrationEnvironment.Production;
 

@@ -97,13 +97,3 @@ public sealed class EmpleadoSourceRow
 
     public bool? Activo { get; init; }
 }
-
-/// <summary>
-/// Code and label pair used for selection lists.
-/// </summary>
-public sealed class NamedCode
-{
-    public int Codigo { get; init; }
-
-    public string Descripcion { get; init; } = string.Empty;
-}

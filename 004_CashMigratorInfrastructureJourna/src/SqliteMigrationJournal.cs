@@ -25,7 +25,7 @@ public sealed class SqliteMigrationJournal : IMigrationJournal
 
     public async Task InitializeAsync(CancellationToken cancellationToken = default)
     {
-        await using var connection = CreateConnection();
+        using var connection = CreateConnection();
         await connection.OpenAsync(cancellationToken);
 
         // Tables are created with IF NOT EXISTS, so rerunning this on an existing database leaves
@@ -111,7 +111,7 @@ public sealed class SqliteMigrationJournal : IMigrationJournal
             Mode = mode,
         };
 
-        await using var connection = CreateConnection();
+        using var connection = CreateConnection();
         await connection.OpenAsync(cancellationToken);
 
         const string sql = """
@@ -134,7 +134,7 @@ public sealed class SqliteMigrationJournal : IMigrationJournal
 
     public async Task CompleteRunAsync(Guid runId, MigrationRunStatus status, CancellationToken cancellationToken = default)
     {
-        await using var connection = CreateConnection();
+        using var connection = CreateConnection();
         await connection.OpenAsync(cancellationToken);
 
         const string sql = """
@@ -156,7 +156,7 @@ public sealed class SqliteMigrationJournal : IMigrationJournal
         IEnumerable<ApiCapabilityEntry> entries,
         CancellationToken cancellationToken = default)
     {
-        await using var connection = CreateConnection();
+        using var connection = CreateConnection();
         await connection.OpenAsync(cancellationToken);
 
         const string sql = """
@@ -186,7 +186,7 @@ public sealed class SqliteMigrationJournal : IMigrationJournal
         IEnumerable<ValidationIssue> issues,
         CancellationToken cancellationToken = default)
     {
-        await using var connection = CreateConnection();
+        using var connection = CreateConnection();
         await connection.OpenAsync(cancellationToken);
 
         const string sql = """
@@ -215,7 +215,7 @@ public sealed class SqliteMigrationJournal : IMigrationJournal
         IEnumerable<KeyMappingRecord> mappings,
         CancellationToken cancellationToken = default)
     {
-        await using var connection = CreateConnection();
+        using var connection = CreateConnection();
         await connection.OpenAsync(cancellationToken);
 
         const string sql = """
@@ -242,7 +242,7 @@ public sealed class SqliteMigrationJournal : IMigrationJournal
 
     public async Task<IReadOnlyList<MigrationRun>> GetRunsAsync(int take = 200, CancellationToken cancellationToken = default)
     {
-        await using var connection = CreateConnection();
+        using var connection = CreateConnection();
         await connection.OpenAsync(cancellationToken);
 
         const string sql = """
@@ -261,7 +261,7 @@ public sealed class SqliteMigrationJournal : IMigrationJournal
 
     public async Task<IReadOnlyList<KeyMappingRecord>> GetKeyMappingsAsync(Guid runId, CancellationToken cancellationToken = default)
     {
-        await using var connection = CreateConnection();
+        using var connection = CreateConnection();
         await connection.OpenAsync(cancellationToken);
 
         const string sql = """
@@ -288,7 +288,7 @@ public sealed class SqliteMigrationJournal : IMigrationJournal
 
     public async Task<IReadOnlyList<ValidationIssue>> GetValidationIssuesAsync(Guid runId, CancellationToken cancellationToken = default)
     {
-        await using var connection = CreateConnection();
+        using var connection = CreateConnection();
         await connection.OpenAsync(cancellationToken);
 
         const string sql = """
@@ -313,7 +313,7 @@ public sealed class SqliteMigrationJournal : IMigrationJournal
 
     public async Task<IReadOnlyList<ApiCapabilityEntry>> GetApiCapabilitiesAsync(Guid runId, CancellationToken cancellationToken = default)
     {
-        await using var connection = CreateConnection();
+        using var connection = CreateConnection();
         await connection.OpenAsync(cancellationToken);
 
         const string sql = """

@@ -19,7 +19,7 @@ public sealed class JalvoTixClient : IJalvoTixClient
         MigrationProfile profile,
         HttpMethod method,
         string relativePath,
-        string? jsonBody = null,
+        string? body = null,
         CancellationToken cancellationToken = default)
     {
         // Each call sets the timeout from the profile, so one named client can serve profiles with
@@ -37,16 +37,16 @@ public sealed class JalvoTixClient : IJalvoTixClient
         var url = $"{baseUrl}/{path}{separator}api_key={Uri.EscapeDataString(profile.JalvoTixKey)}";
 
         using var request = new HttpRequestMessage(method, url);
-        if (!string.IsNullOrWhiteSpace(jsonBody))
+        if (!string.IsNullOrWhiteSpace(body))
         {
-            request.Content = new StringContent(jsonBody, System.Text.Encoding.UTF8, "application/json");
+            request.Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json");
         }
 
         // Only the part before "?" is logged, so the api_key query value never reaches the logs.
         var pathForLog = path.Split('?')[0];
-        if (!string.IsNullOrWhiteSpace(jsonBody))
+        if (!string.IsNullOrWhiteSpace(body))
         {
-            _logger.LogInformation("JalvoTix {Method} {Path} body={Body}", method.Method, pathForLog, jsonBody);
+            _logger.LogInformation("JalvoTix {Method} {Path} body={Body}", method.Method, pathForLog, body);
         }
         else
         {
@@ -56,7 +56,7 @@ public sealed class JalvoTixClient : IJalvoTixClient
         // Non-success status codes are not thrown here; callers read StatusCode from the returned
         // response.
         using var response = await client.SendAsync(request, cancellationToken);
-        var body = await response.Content.ReadAsStringAsync(cancellationToken);
+        var responseBody = await response.Content.ReadAsStringAsync(cancellationToken);
         _logger.LogInformation(
             "JalvoTix {Method} {Path} → HTTP {StatusCode}",
             method.Method,
@@ -66,7 +66,7 @@ public sealed class JalvoTixClient : IJalvoTixClient
         return new JalvoTixResponse
         {
             StatusCode = (int)response.StatusCode,
-            Body = body
+            Body = responseBody
         };
     }
 }

@@ -232,9 +232,11 @@ public static class CashMigratorPaths
                 var fullPath = Path.GetFullPath(processPath);
                 var exeName = Path.GetFileName(fullPath);
 
-                // `dotnet CashMigrator.App.dll` debe usar bin/Debug, no el runtime de dotnet.
+                // `dotnet CashMigrator.App.dll` (o `mono CashMigrator.WinForms.exe`) debe usar bin/Debug,
+                // no la carpeta del runtime.
                 if (!exeName.Equals("dotnet.exe", StringComparison.OrdinalIgnoreCase)
-                    && !exeName.Equals("dotnet", StringComparison.OrdinalIgnoreCase))
+                    && !exeName.Equals("dotnet", StringComparison.OrdinalIgnoreCase)
+                    && !exeName.StartsWith("mono", StringComparison.OrdinalIgnoreCase))
                 {
                     var localDir = Path.GetDirectoryName(fullPath);
                     if (!string.IsNullOrWhiteSpace(localDir))

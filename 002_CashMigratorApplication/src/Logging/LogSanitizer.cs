@@ -5,20 +5,20 @@ namespace CashMigrator.Application.Logging;
 
 public static partial class LogSanitizer
 {
-    [GeneratedRegex(@"(?i)(api[_-]?key|password|secret|connectionstring)\s*[=:]\s*[^\s,;]+", RegexOptions.Compiled)]
-    private static partial Regex SecretPattern();
+    private static readonly Regex SecretRegex = new(@"(?i)(api[_-]?key|password|secret|connectionstring)\s*[=:]\s*[^\s,;]+", RegexOptions.Compiled);
+    private static Regex SecretPattern() => SecretRegex;
 
-    [GeneratedRegex(@"\b\d{8}[A-Z]\b", RegexOptions.Compiled)]
-    private static partial Regex NifPattern();
+    private static readonly Regex NifRegex = new(@"\b\d{8}[A-Z]\b", RegexOptions.Compiled);
+    private static Regex NifPattern() => NifRegex;
 
-    [GeneratedRegex(@"\b\d{9}\b", RegexOptions.Compiled)]
-    private static partial Regex PhonePattern();
+    private static readonly Regex PhoneRegex = new(@"\b\d{9}\b", RegexOptions.Compiled);
+    private static Regex PhonePattern() => PhoneRegex;
 
-    [GeneratedRegex(@"\b[A-Z0-9._%+-]+@[A-Z0-9.-]+\.[A-Z]{2,}\b", RegexOptions.Compiled | RegexOptions.IgnoreCase)]
-    private static partial Regex EmailPattern();
+    private static readonly Regex EmailRegex = new(@"\b[A-Z0-9._%+-]+@[A-Z0-9.-]+\.[A-Z]{2,}\b", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+    private static Regex EmailPattern() => EmailRegex;
 
-    [GeneratedRegex(@"\b\d{13,19}\b", RegexOptions.Compiled)]
-    private static partial Regex CardPattern();
+    private static readonly Regex CardRegex = new(@"\b\d{13,19}\b", RegexOptions.Compiled);
+    private static Regex CardPattern() => CardRegex;
 
     public static string Sanitize(string? message)
     {

@@ -305,7 +305,7 @@ public sealed class ArticuloFormatoMigrationService
         IEnumerable<ArticuloMenuSourceRow> rows,
         int maxExtraCodigo,
         MigrationProfile profile,
-        IReadOnlySet<int>? tiposPlatoValidos = null)
+        ISet<int>? tiposPlatoValidos = null)
     {
         // Menu groups take consecutive codes from the base: with max Extras 150 and three families
         // they get 200, 201 and 202.
@@ -364,7 +364,7 @@ public sealed class ArticuloFormatoMigrationService
     /// </summary>
     public static int ResolveTipoPlatoDefecto(
         IEnumerable<ArticuloMenuSourceRow> articulosFamilia,
-        IReadOnlySet<int>? tiposPlatoValidos = null)
+        ISet<int>? tiposPlatoValidos = null)
     {
         foreach (var row in articulosFamilia.OrderBy(r => r.ArticuloId))
         {
@@ -485,7 +485,7 @@ public sealed class ArticuloFormatoMigrationService
     {
         var item = new CatalogMigrationItem
         {
-            EntityKind = CatalogEntityKind.ArticuloFormato,
+            EntityKind = CatalogEntityKind.Formato,
             SourceCodigo = def.Codigo,
             SourceDescripcion = def.Nombre,
             DestinationEmpresa = profile.GartatroEmpresa,
@@ -646,7 +646,7 @@ public sealed class ArticuloFormatoMigrationService
                 item.HttpStatus = put.StatusCode;
                 if (put.IsSuccessStatusCode)
                 {
-                    item.Status = MigrationItemStatus.Created;
+                    item.Status = MigrationItemStatus.Updated;
                     item.Notes = AppendNote(item.Notes, "tipo_combinado=C actualizado (PUT).");
                     return;
                 }
@@ -722,9 +722,7 @@ public sealed class ArticuloFormatoMigrationService
             item.HttpStatus = put.StatusCode;
             if (put.IsSuccessStatusCode)
             {
-                // Updates are recorded as Created and creations as Imported, and the report relies
-                // on that split.
-                item.Status = MigrationItemStatus.Created;
+                item.Status = MigrationItemStatus.Updated;
                 item.Notes = AppendNote(item.Notes, label + " actualizado (PUT).");
                 return;
             }
@@ -743,7 +741,7 @@ public sealed class ArticuloFormatoMigrationService
         item.HttpStatus = post.StatusCode;
         if (post.IsSuccessStatusCode)
         {
-            item.Status = MigrationItemStatus.Imported;
+            item.Status = MigrationItemStatus.Created;
             item.Notes = AppendNote(item.Notes, label + " creado (POST).");
             return;
         }
@@ -860,7 +858,7 @@ public sealed class ArticuloFormatoMigrationService
         {
             return $"articulo-formato-precios:{item.SourceCodigo}";
         }
-        if (item.EntityKind == CatalogEntityKind.ArticuloFormato)
+        if (item.EntityKind == CatalogEntityKind.Formato)
         {
             return $"formato:{item.SourceCodigo}";
         }

@@ -389,7 +389,7 @@ public sealed class ClienteMigrationService
 
 				if (updated.IsSuccessStatusCode)
 				{
-					item.Status = MigrationItemStatus.Migrated;
+					item.Status = MigrationItemStatus.Updated;
 					item.Notes = string.IsNullOrWhiteSpace(item.Notes)
 						? "Cliente ya existía; actualizado (PUT)."
 						: $"{item.Notes} Actualizado (PUT).";

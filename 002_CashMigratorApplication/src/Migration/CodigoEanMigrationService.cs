@@ -190,7 +190,7 @@ public sealed class CodigoEanMigrationService
                 item.HttpStatus = putResponse.StatusCode;
                 if (putResponse.IsSuccessStatusCode)
                 {
-                    item.Status = MigrationItemStatus.Upserted;
+                    item.Status = MigrationItemStatus.Updated;
                     item.Notes = "Código EAN ya existía; actualizado (PUT).";
                     return;
                 }

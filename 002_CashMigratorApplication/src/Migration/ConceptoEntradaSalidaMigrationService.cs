@@ -171,7 +171,7 @@ public sealed class ConceptoEntradaSalidaMigrationService
                 item.HttpStatus = putResponse.StatusCode;
                 if (putResponse.IsSuccessStatusCode)
                 {
-                    item.Status = MigrationItemStatus.Upserted;
+                    item.Status = MigrationItemStatus.Updated;
                     item.Notes = AppendNote(item.Notes, "ConceptoEntradaSalida actualizado (PUT).");
                     return;
                 }

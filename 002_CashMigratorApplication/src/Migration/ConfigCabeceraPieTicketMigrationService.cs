@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using CashMigrator.Application.Abstractions;
-using CashMigrator.Application.Diagnostics;
 using CashMigrator.Domain;
 using Microsoft.Extensions.Logging;
 

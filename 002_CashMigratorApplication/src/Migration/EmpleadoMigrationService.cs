@@ -222,7 +222,7 @@ public sealed class EmpleadoMigrationService
                 item.HttpStatus = put.StatusCode;
                 if (put.IsSuccessStatusCode)
                 {
-                    item.Status = MigrationItemStatus.Completed;
+                    item.Status = MigrationItemStatus.Updated;
                     item.Notes = "Empleado ya existía; actualizado (PUT).";
                     return;
                 }
@@ -238,7 +238,7 @@ public sealed class EmpleadoMigrationService
             item.HttpStatus = post.StatusCode;
             if (post.IsSuccessStatusCode)
             {
-                item.Status = MigrationItemStatus.Imported;
+                item.Status = MigrationItemStatus.Created;
                 item.Notes = "Empleado creado (POST).";
                 return;
             }

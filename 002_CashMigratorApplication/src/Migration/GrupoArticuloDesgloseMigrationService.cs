@@ -198,7 +198,7 @@ public sealed class GrupoArticuloDesgloseMigrationService
                 item.HttpStatus = put.StatusCode;
                 if (put.IsSuccessStatusCode)
                 {
-                    item.Status = MigrationItemStatus.Completed;
+                    item.Status = MigrationItemStatus.Updated;
                     item.Notes = "Artículo en grupo ya existía; actualizado (PUT).";
                     return;
                 }
@@ -219,7 +219,7 @@ public sealed class GrupoArticuloDesgloseMigrationService
             item.HttpStatus = post.StatusCode;
             if (post.IsSuccessStatusCode)
             {
-                item.Status = MigrationItemStatus.Imported;
+                item.Status = MigrationItemStatus.Created;
                 item.Notes = "Artículo en grupo creado (POST).";
                 return;
             }

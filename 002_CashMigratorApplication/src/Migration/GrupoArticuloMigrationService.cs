@@ -210,7 +210,7 @@ public sealed class GrupoArticuloMigrationService
             item.HttpStatus = postResponse.StatusCode;
             if (postResponse.IsSuccessStatusCode)
             {
-                item.Status = MigrationItemStatus.Completed;
+                item.Status = MigrationItemStatus.Created;
                 item.Notes = "Grupo de artículos creado (POST).";
                 return;
             }

@@ -307,7 +307,7 @@ public sealed class GrupoModificadorDesgloseMigrationService
                 item.HttpStatus = putResponse.StatusCode;
                 if (putResponse.IsSuccessStatusCode)
                 {
-                    item.Status = MigrationItemStatus.Upserted;
+                    item.Status = MigrationItemStatus.Updated;
                     item.Notes = AppendNote(item.Notes, label + " actualizado (PUT).");
                     return;
                 }

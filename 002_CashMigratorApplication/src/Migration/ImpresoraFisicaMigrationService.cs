@@ -396,7 +396,7 @@ public sealed class ImpresoraFisicaMigrationService
                 item.HttpStatus = put.StatusCode;
                 if (put.IsSuccessStatusCode)
                 {
-                    item.Status = MigrationItemStatus.Migrated;
+                    item.Status = MigrationItemStatus.Updated;
                     item.Notes = AppendNote(item.Notes, $"{label} actualizado (PUT).");
                     return;
                 }

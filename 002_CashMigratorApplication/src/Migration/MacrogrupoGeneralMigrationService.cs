@@ -222,7 +222,7 @@ public sealed class MacrogrupoGeneralMigrationService
                 profile,
                 HttpMethod.Get,
                 item.ResourcePath,
-                content: null,
+                body: null,
                 cancellationToken);
             // A rejected key stops this item before any write, so a PUT or POST is never attempted
             // without permission.

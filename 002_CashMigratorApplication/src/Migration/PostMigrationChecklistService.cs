@@ -188,7 +188,7 @@ public sealed class PostMigrationChecklistService
             EntityType = "PostMigrationChecklist",
             SourceKey = "JsonExport",
             DestinationKey = report.JsonExportPath,
-            Status = MigrationItemStatus.Migrated,
+            Status = MigrationItemStatus.Created,
             Notes = "Ruta JSON del checklist",
         };
         yield return new KeyMappingRecord
@@ -196,7 +196,7 @@ public sealed class PostMigrationChecklistService
             EntityType = "PostMigrationChecklist",
             SourceKey = "MarkdownExport",
             DestinationKey = report.MarkdownExportPath,
-            Status = MigrationItemStatus.Migrated,
+            Status = MigrationItemStatus.Created,
             Notes = "Ruta Markdown del checklist",
         };
         yield return new KeyMappingRecord
@@ -204,7 +204,7 @@ public sealed class PostMigrationChecklistService
             EntityType = "PostMigrationChecklist",
             SourceKey = "HtmlExport",
             DestinationKey = report.HtmlExportPath,
-            Status = MigrationItemStatus.Migrated,
+            Status = MigrationItemStatus.Created,
             Notes = "Ruta HTML del checklist (navegador)",
         };
 
@@ -582,8 +582,8 @@ public sealed class PostMigrationChecklistService
         // "\r\n" is replaced before the single characters so that a Windows line break becomes one
         // space rather than two.
         return value
-            .Replace("|", "\\|", StringComparison.Ordinal)
-            .Replace("\r\n", " ", StringComparison.Ordinal)
+            .Replace("|", "\\|")
+            .Replace("\r\n", " ")
             .Replace('\n', ' ')
             .Replace('\r', ' ');
     }
@@ -638,7 +638,7 @@ public sealed class PostMigrationChecklistService
         // example, " a  b " becomes "a_b", and a name made only of invalid characters becomes
         // empty.
         while (cleaned.Contains("__", StringComparison.Ordinal))
-            cleaned = cleaned.Replace("__", "_", StringComparison.Ordinal);
+            cleaned = cleaned.Replace("__", "_");
 
         return cleaned.Trim('_');
     }

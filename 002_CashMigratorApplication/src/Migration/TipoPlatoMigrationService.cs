@@ -220,7 +220,7 @@ public sealed class TipoPlatoMigrationService
             item.HttpStatus = create.StatusCode;
             if (create.IsSuccessStatusCode)
             {
-                item.Status = MigrationItemStatus.Success;
+                item.Status = MigrationItemStatus.Created;
                 item.Notes = "TipoPlato creado (POST).";
             }
             else
