@@ -78,7 +78,7 @@ public sealed class AppDataFileLoggerProvider : ILoggerProvider
                 return;
             }
 
-            _provider.Write(_categoryName, logLevel, formatter(state, exception), exception);
+            _provider.Write(_categoryName, logLevel, LogSanitizer.Sanitize(formatter(state, exception)), exception);
         }
     }
 }
