@@ -678,7 +678,7 @@ public sealed class ArticuloFormatoMigrationService
                 item.HttpStatus = put.StatusCode;
                 if (put.IsSuccessStatusCode)
                 {
-                    item.Status = MigrationItemStatus.Created;
+                    item.Status = MigrationItemStatus.Updated;
                     item.Notes = AppendNote(item.Notes, "Precios por formato actualizados en artículo (PUT).");
                     return;
                 }

@@ -1,0 +1,189 @@
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using CashMigrator.Application.Migration;
+using CashMigrator.Domain;
+using static CashMigrator.Domain.CatalogEntityKind;
+
+namespace CashMigrator.Tests;
+
+/// <summary>
+/// One test per migration step, each on a fresh back-office: preview, simulation, a first write
+/// and a second write, through the services as the Migration screen resolves them.
+/// </summary>
+public abstract class StepTests : IDisposable
+{
+    protected readonly AppHarness App = new();
+
+    public void Dispose() => App.Dispose();
+
+    /// <summary>Runs a step for real, as a prerequisite of a later one.</summary>
+    protected Task Run<T>() where T : notnull => Call<T>("ExecuteAsync", simulation: false);
+
+    protected async Task Check<T>(CatalogEntityKind[] kinds, MigrationItemStatus rerun = MigrationItemStatus.Updated) where T : notnull
+    {
+        var preview = await Call<T>("PreviewAsync", simulation: false);
+        Assert.All(kinds, k => Assert.Contains(preview.Items, i => i.EntityKind == k));
+
+        var before = await App.SnapshotAsync();
+        var simulated = await Call<T>("ExecuteAsync", simulation: true);
+        Assert.Equal(before, await App.SnapshotAsync());
+        Assert.Equal(preview.Items.Count, simulated.Items.Count);
+        Assert.DoesNotContain(simulated.Items, Sent);
+
+        var first = await Call<T>("ExecuteAsync", simulation: false);
+        Assert.True(first.FailedCount == 0, string.Join("\n", first.Items.Where(i => i.Status == MigrationItemStatus.Failed).Select(i => $"{i.ResourcePath}: {i.Notes}")));
+        Assert.Equal(preview.Items.Count, first.Items.Count);
+        Assert.Contains(first.Items, i => i.Status == MigrationItemStatus.Created);
+        // Several items may write the same document; the last one sent decides what it holds.
+        foreach (var item in first.Items.Where(Sent).GroupBy(i => i.ResourcePath).Select(g => g.Last()))
+        {
+            var stored = await App.ReadAsync(ArticuloReadPath(item.ResourcePath));
+            Assert.True(stored is not null, item.ResourcePath);
+            foreach (var sent in JsonNode.Parse(item.PayloadJson)!.AsObject())
+            {
+                Assert.Equal((item.ResourcePath, sent.Key, sent.Value?.ToJsonString()), (item.ResourcePath, sent.Key, stored![sent.Key]?.ToJsonString()));
+            }
+        }
+
+        var second = await Call<T>("ExecuteAsync", simulation: false);
+        Assert.Equal(first.Items.Select(i => Sent(i) ? rerun : i.Status), second.Items.Select(i => i.Status));
+    }
+
+    private static bool Sent(CatalogMigrationItem item) => item.Status is MigrationItemStatus.Created or MigrationItemStatus.Updated;
+
+    /// <summary>Articles are written at Articulo/{codigo}/{empresa} and read at Articulo/{empresa}/{codigo}.</summary>
+    private static string ArticuloReadPath(string path) =>
+        Regex.Replace(path, @"^(/api/ElementoGestion/Articulo/)(\d+)/(\d+)$", "$1$3/$2");
+
+    private async Task<CatalogMigrationReport> Call<T>(string method, bool simulation) where T : notnull
+    {
+        var profile = App.Profile(simulation);
+        profile.FormatosDefinidos = FormatoDefinicionDefaults.Create();
+        var info = typeof(T).GetMethod(method)!;
+        var args = info.GetParameters().Length == 2
+            ? new object?[] { profile, CancellationToken.None }
+            : new object?[] { profile, null, CancellationToken.None };
+        return await (Task<CatalogMigrationReport>)info.Invoke(App.Get<T>(), args)!;
+    }
+}
+
+[Collection("App")]
+public sealed class MasterDataStepTests : StepTests
+{
+    [Fact] public Task Step01_tipos_iva_y_cliente() => Check<TipoIvaTipoClienteMigrationService>(new[] { TipoIva, TipoCliente, CentroNegocio });
+
+    [Fact] public Task Step02_tipos_de_empleado() => Check<TipoEmpleadoMigrationService>(new[] { TipoEmpleado });
+
+    [Fact]
+    public async Task Step03_empleados()
+    {
+        await Run<TipoEmpleadoMigrationService>();
+        await Check<EmpleadoMigrationService>(new[] { Empleado });
+    }
+}
+
+[Collection("App")]
+public sealed class CatalogStepTests : StepTests
+{
+    [Fact] public Task Step04_catalogo() => Check<CatalogHierarchyMigrationService>(new[] { SeccionVenta, Familia, Subfamilia });
+
+    [Fact] public Task Step05_tipos_de_plato() => Check<TipoPlatoMigrationService>(new[] { TipoPlato }, MigrationItemStatus.Skipped);
+
+    [Fact] public Task Step06_grupos_de_tarifas() => Check<GrupoTarifasMigrationService>(new[] { GrupoTarifas });
+
+    [Fact]
+    public async Task Step07_articulos()
+    {
+        await Run<CatalogHierarchyMigrationService>();
+        await Check<ArticuloMigrationService>(new[] { Articulo });
+    }
+
+    [Fact]
+    public async Task Step08_codigos_de_barras()
+    {
+        await Run<ArticuloMigrationService>();
+        await Check<CodigoEanMigrationService>(new[] { CodigoEan });
+    }
+}
+
+[Collection("App")]
+public sealed class FrontOfficeStepTests : StepTests
+{
+    [Fact] public Task Step09_grupos_de_articulos() => Check<GrupoArticuloMigrationService>(new[] { GrupoArticulo }, MigrationItemStatus.Skipped);
+
+    [Fact]
+    public async Task Step10_macrogrupo_general()
+    {
+        await Run<GrupoArticuloMigrationService>();
+        await Check<MacrogrupoGeneralMigrationService>(new[] { Macrogrupo, MacrogrupoGrupo });
+    }
+
+    [Fact]
+    public async Task Step11_articulos_en_grupo()
+    {
+        await Run<ArticuloMigrationService>();
+        await Run<GrupoArticuloMigrationService>();
+        await Check<GrupoArticuloDesgloseMigrationService>(new[] { GrupoArticuloDesglose });
+    }
+}
+
+[Collection("App")]
+public sealed class ModifierStepTests : StepTests
+{
+    [Fact] public Task Step12_grupos_modificadores_y_combinados() => Check<GrupoModificadorMigrationService>(new[] { GrupoModificador, GrupoCombinado });
+
+    [Fact]
+    public async Task Step13_articulos_modificadores_y_combinados()
+    {
+        await Run<ArticuloMigrationService>();
+        await Run<GrupoModificadorMigrationService>();
+        await Check<GrupoModificadorDesgloseMigrationService>(new[] { GrupoModificadorDesglose, GrupoCombinadoArticulo });
+    }
+
+    [Fact]
+    public async Task Step14_modificadores_en_grupo()
+    {
+        await Run<CatalogHierarchyMigrationService>();
+        await Run<GrupoModificadorDesgloseMigrationService>();
+        await Check<ModificadorGrupoDesgloseMigrationService>(new[] { ModificadorGrupoDesglose, SubfamiliaGrupoModificador });
+    }
+
+    [Fact]
+    public async Task Step15_formatos_combinados_y_menus()
+    {
+        await Run<ArticuloMigrationService>();
+        await Run<GrupoModificadorMigrationService>();
+        await Check<ArticuloFormatoMigrationService>(new[] { Formato, ArticuloFormato });
+    }
+}
+
+[Collection("App")]
+public sealed class FloorPlanStepTests : StepTests
+{
+    [Fact] public Task Step16_planos_de_mesas() => Check<SalaMigrationService>(new[] { Sala, PuntoVenta });
+
+    [Fact]
+    public async Task Step17_mesas()
+    {
+        await Run<SalaMigrationService>();
+        await Check<MesaMigrationService>(new[] { Mesa, PosicionMesa });
+    }
+}
+
+[Collection("App")]
+public sealed class CustomerAndTicketStepTests : StepTests
+{
+    [Fact] public Task Step18_clientes() => Check<ClienteMigrationService>(new[] { Cliente });
+
+    [Fact] public Task Step19_conceptos_entrada_salida() => Check<ConceptoEntradaSalidaMigrationService>(new[] { ConceptoEntradaSalida });
+
+    [Fact] public Task Step20_cabecera_y_pie_de_ticket() => Check<ConfigCabeceraPieTicketMigrationService>(new[] { ConfigCabeceraPieTicket });
+
+    [Fact]
+    public async Task Step21_impresoras_fisicas_y_tipo_plato()
+    {
+        await Run<SalaMigrationService>();
+        await Run<TipoPlatoMigrationService>();
+        await Check<ImpresoraFisicaMigrationService>(new[] { ImpresoraFisica, TipoPlatoImpresora });
+    }
+}
