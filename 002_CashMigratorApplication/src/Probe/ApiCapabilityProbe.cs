@@ -1,8 +1,7 @@
-using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using CashMigrator.Application.Abstractions;
 using CashMigrator.Application.Configuration;
+using CashMigrator.Application.Reports;
 using CashMigrator.Domain;
 using Microsoft.Extensions.Logging;
 
@@ -34,12 +33,6 @@ public sealed class ApiCapabilityProbe
     /// Client type code used by the write probe; far above the fixed types 1 to 3 the migration writes.
     /// </summary>
     public const int WriteProbeCodigo = 999;
-
-    private static readonly JsonSerializerOptions JsonOptions = new()
-    {
-        WriteIndented = true,
-        Converters = { new JsonStringEnumConverter() },
-    };
 
     private readonly IJalvoTixClient _apiClient;
     private readonly ILogger<ApiCapabilityProbe> _logger;
@@ -95,14 +88,11 @@ public sealed class ApiCapabilityProbe
     /// <summary>
     /// Writes the report as JSON to <see cref="CashMigratorPaths.ReportsDirectory"/> and returns its path.
     /// </summary>
-    public static async Task<string> ExportReportAsync(ApiCapabilityReport report)
-    {
-        CashMigratorPaths.EnsureDirectories();
-        var path = Path.Combine(CashMigratorPaths.ReportsDirectory, $"CapacidadesAPI_{DateTime.Now:yyyyMMdd_HHmmss}.json");
-        using var writer = new StreamWriter(path, false, new UTF8Encoding(false));
-        await writer.WriteAsync(JsonSerializer.Serialize(report, JsonOptions));
-        return path;
-    }
+    public static Task<string> ExportReportAsync(ApiCapabilityReport report) =>
+        ReportExporter.WriteAsync(
+            $"CapacidadesAPI_{DateTime.Now:yyyyMMdd_HHmmss}.json",
+            JsonSerializer.Serialize(report, ReportExporter.JsonOptions),
+            CancellationToken.None);
 
     /// <summary>
     /// POST, PUT and DELETE on a probe client type that must not exist beforehand, so no real data

@@ -14,7 +14,7 @@ namespace CashMigrator.Application.Reports;
 /// </summary>
 public static class ReportExporter
 {
-    private static readonly JsonSerializerOptions JsonOptions = new()
+    internal static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
         Converters = { new JsonStringEnumConverter() }
@@ -39,7 +39,7 @@ public static class ReportExporter
             JsonSerializer.Serialize(report, JsonOptions),
             CancellationToken.None);
 
-    private static async Task<string> WriteAsync(string fileName, string content, CancellationToken cancellationToken)
+    internal static async Task<string> WriteAsync(string fileName, string content, CancellationToken cancellationToken)
     {
         CashMigratorPaths.EnsureDirectories();
         var path = Path.Combine(CashMigratorPaths.ReportsDirectory, fileName);
