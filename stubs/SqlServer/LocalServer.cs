@@ -34,9 +34,8 @@ internal static class LocalServer
         if (!local.Contains(host, StringComparer.OrdinalIgnoreCase))
         {
             throw new SqlException(
-                "A network-related or instance-specific error occurred while establishing a connection to SQL Server. " +
-                "The server was not found or was not accessible. " +
-                $"(Stand-in: server '{dataSource}' is not this machine; use localhost, 127.0.0.1, ., (local) or {Dns.GetHostName()}.)");
+                $"Stand-in SQL Server: server '{dataSource}' is not this machine; " +
+                $"use localhost, 127.0.0.1, ., (local) or {Dns.GetHostName()}.");
         }
     }
 
@@ -56,9 +55,9 @@ internal static class LocalServer
 
         var login = logins.FirstOrDefault(l => l.User.Equals(user, StringComparison.OrdinalIgnoreCase));
         if (login.User is null)
-            throw new SqlException($"Login failed for user '{user}'. (Stand-in: no such login in {file}.)");
+            throw new SqlException($"Stand-in SQL Server: no login '{user}' in {file}.");
         if (login.Password != password)
-            throw new SqlException($"Login failed for user '{user}'. (Stand-in: wrong password.)");
+            throw new SqlException($"Stand-in SQL Server: wrong password for login '{user}'.");
     }
 
     /// <summary>

@@ -42,9 +42,9 @@ public sealed class SqlConnection : DbConnection, IAsyncDisposable
         LocalServer.CheckLogin(builder.UserID, builder.Password);
         var file = LocalServer.OpenDatabaseFile(builder.InitialCatalog)
             ?? throw new SqlException(
-                $"Cannot open database \"{builder.InitialCatalog}\" requested by the login. The login failed. " +
-                $"Login failed for user '{builder.UserID}'. (Stand-in: no {builder.InitialCatalog}.db in " +
-                $"{LocalServer.DataFolder} and no seed script {builder.InitialCatalog}.sql beside the stand-in.)");
+                $"Stand-in SQL Server: login '{builder.UserID}' can't open database \"{builder.InitialCatalog}\": " +
+                $"no {builder.InitialCatalog}.db in {LocalServer.DataFolder} and no seed script " +
+                $"{builder.InitialCatalog}.sql beside the stand-in.");
 
         var sqlite = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = file, Pooling = false }.ToString());
         sqlite.Open();

@@ -137,7 +137,7 @@ public class SqlServerTests
         var config = await preflight.TestConfigAsync(missingDatabase);
 
         Assert.False(datos.Success);
-        Assert.Contains("Login failed", datos.Message);
+        Assert.Contains("wrong password", datos.Message);
         Assert.False(config.Success);
         Assert.Contains("NoExiste", config.Message);
     }
