@@ -352,10 +352,15 @@ public partial class LogForm : UserControl
     {
         // The folder is created first so the shell always has an existing path to open.
         System.IO.Directory.CreateDirectory(path);
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
-        {
-            FileName = path,
-            UseShellExecute = true
-        });
+        System.Diagnostics.Process.Start(ShellOpen(path));
     }
+
+    /// <summary>
+    /// Opens a folder or a document as the desktop does: through the shell on .NET, through
+    /// xdg-open under Mono, whose shell execute opens neither.
+    /// </summary>
+    internal static System.Diagnostics.ProcessStartInfo ShellOpen(string path) =>
+        Type.GetType("Mono.Runtime") is null
+            ? new() { FileName = path, UseShellExecute = true }
+            : new("xdg-open", $"\"{path}\"") { UseShellExecute = false };
 }

@@ -2545,8 +2545,8 @@ public class MigrationForm : UserControl
     }
 
     /// <summary>
-    /// UseShellExecute must be true on .NET for a document path to open in its associated
-    /// application. Any failure to launch is ignored because the file has already been written.
+    /// Opens the report in its associated application (LogForm.ShellOpen). Any failure to launch
+    /// is ignored because the file has already been written.
     /// </summary>
     private static void TryOpenExportedReport(string? path)
     {
@@ -2557,11 +2557,7 @@ public class MigrationForm : UserControl
 
         try
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
-            {
-                FileName = path,
-                UseShellExecute = true
-            });
+            System.Diagnostics.Process.Start(LogForm.ShellOpen(path));
         }
         catch
         {
