@@ -113,9 +113,9 @@ public class MainForm : Form
     public void ApplyConnectionSettings() => connectionForm.ApplyToSession();
 
     /// <summary>
-    /// Does nothing before the last session has loaded or after the closing save: the formats grid
-    /// saves whenever its rows change, also while the window is shown and disposed, and such a save
-    /// would write the still-empty fields or be cut off when the process ends.
+    /// Does nothing before the last session has loaded or once the window is closing: the formats
+    /// grid saves whenever its rows change, also while the window is shown and disposed, and such a
+    /// save would write the still-empty fields or be cut off when the process ends.
     /// </summary>
     public Task SaveConnectionSettingsAsync() =>
         _sessionOpen ? connectionForm.SaveLastSessionAsync() : Task.CompletedTask;
@@ -164,9 +164,11 @@ public class MainForm : Form
 
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
+        // Closed first: a cell still in edit mode commits here, and the grid's own save would hold
+        // the session file while the closing save below waits for it on this thread.
+        _sessionOpen = false;
         migrationForm.PersistFormatosToSession();
         connectionForm.SaveLastSession();
-        _sessionOpen = false;
         base.OnFormClosing(e);
     }
 
@@ -175,6 +177,10 @@ public class MainForm : Form
         if (tabMain.SelectedTab == tabLog)
         {
             await logForm.RefreshAsync();
+        }
+        else if (tabMain.SelectedTab == tabMigration)
+        {
+            migrationForm.RefreshModeLabel();
         }
     }
 

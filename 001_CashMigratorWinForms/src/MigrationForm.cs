@@ -190,7 +190,9 @@ public class MigrationForm : UserControl
         {
             Dock = DockStyle.Fill,
             AutoGenerateColumns = false,
-            AllowUserToAddRows = true,
+            // Mono's grid loses a row typed into its new-row line, or ends the program, when it
+            // commits it. There the list keeps an empty last row instead (EnsureEmptyLastFormatoRow).
+            AllowUserToAddRows = Type.GetType("Mono.Runtime") is null,
             AllowUserToDeleteRows = true,
             RowHeadersVisible = false,
             SelectionMode = DataGridViewSelectionMode.FullRowSelect
@@ -230,6 +232,15 @@ public class MigrationForm : UserControl
         _dgvFormatos.RowsAdded += (_, _) => OnFormatosGridChanged();
         _dgvFormatos.RowsRemoved += (_, _) => OnFormatosGridChanged();
         _dgvFormatos.UserDeletedRow += (_, _) => OnFormatosGridChanged();
+        // The empty last row that stands in for the new-row line (Mono) shows no Código.
+        _dgvFormatos.CellFormatting += (_, e) =>
+        {
+            if (e.ColumnIndex == 0 && !_dgvFormatos.AllowUserToAddRows && e.RowIndex == _formatoRows.Count - 1)
+            {
+                e.Value = string.Empty;
+                e.FormattingApplied = true;
+            }
+        };
 
         // Docking follows reverse z-order. The label is added after the grid, so it docks first at
         // the top and the grid fills the rest.
@@ -723,6 +734,7 @@ public class MigrationForm : UserControl
             }
 
             RenumberFormatRows();
+            EnsureEmptyLastFormatoRow();
         }
         finally
         {
@@ -2047,8 +2059,20 @@ public class MigrationForm : UserControl
             return;
         }
 
-        RenumberFormatRows();
-        PersistFormatosInProfile();
+        // Held while renumbering and persisting: Mono's grid raises CellValueChanged again from the
+        // EndEdit that PersistFormatosInProfile calls.
+        _suppressFormatosEvents = true;
+        try
+        {
+            RenumberFormatRows();
+            PersistFormatosInProfile();
+            EnsureEmptyLastFormatoRow();
+        }
+        finally
+        {
+            _suppressFormatosEvents = false;
+        }
+
         ResizeFormatosGridColumns();
         // Fire-and-forget. The returned task is discarded because SaveFormatosSessionAsync handles
         // its own failures.
@@ -2086,6 +2110,19 @@ public class MigrationForm : UserControl
         }
 
         _dgvFormatos?.Refresh();
+    }
+
+    /// <summary>
+    /// Where the grid has no new-row line (Mono), an empty last row takes its place: typing into it
+    /// adds a format, and a new empty row follows.
+    /// </summary>
+    private void EnsureEmptyLastFormatoRow()
+    {
+        if (_dgvFormatos is { AllowUserToAddRows: false }
+            && _formatoRows.LastOrDefault() is not { Nombre: null or "", PrefijoDescripcion: null or "" })
+        {
+            _formatoRows.Add(new FormatoGridRow());
+        }
     }
 
     /// <summary>
