@@ -7,8 +7,7 @@ namespace CashMigrator.Tests;
 
 /// <summary>
 /// The Migración screen inside the main window: its mode label, and its formats grid edited as a
-/// user does. It needs
-/// display: .ci/run runs the tests under xvfb-run.
+/// user does. It needs a display: .ci/run runs the tests under xvfb-run.
 /// </summary>
 [Collection("App")]
 public sealed class FormatosGridTests : IDisposable
