@@ -126,7 +126,7 @@ public sealed class ManualFollowUpSourceReader : IManualFollowUpSourceReader
             // A blank name is turned into null, and a name with content is trimmed.
             return (TryParseInt(codigoRaw), string.IsNullOrWhiteSpace(nombreRaw) ? null : nombreRaw.Trim());
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "No se pudo leer CodigoCliente/NombreCliente de CfConfig");
             return (null, null);
@@ -188,7 +188,7 @@ public sealed class ManualFollowUpSourceReader : IManualFollowUpSourceReader
 
             return Found(def, list);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             return Failed(def, ex);
         }
@@ -264,7 +264,7 @@ public sealed class ManualFollowUpSourceReader : IManualFollowUpSourceReader
 
             return Found(def, list);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             return Failed(def, ex);
         }
@@ -324,7 +324,7 @@ public sealed class ManualFollowUpSourceReader : IManualFollowUpSourceReader
 
             return Found(def, list);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             return Failed(def, ex);
         }
@@ -562,7 +562,7 @@ public sealed class ManualFollowUpSourceReader : IManualFollowUpSourceReader
 
             return Found(def, list);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             return Failed(def, ex);
         }
@@ -618,7 +618,7 @@ public sealed class ManualFollowUpSourceReader : IManualFollowUpSourceReader
 
             return Found(def, list);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             return Failed(def, ex);
         }
@@ -798,7 +798,7 @@ public sealed class ManualFollowUpSourceReader : IManualFollowUpSourceReader
 
             return Found(def, list);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             return Failed(def, ex);
         }
