@@ -21,6 +21,11 @@ public static class JalvoTixServiceCollectionExtensions
                 options.Retry.Delay = TimeSpan.FromSeconds(1);
                 options.Retry.BackoffType = Polly.DelayBackoffType.Exponential;
                 options.Retry.UseJitter = true;
+                // The profile's timeout, which JalvoTixClient sets on each HttpClient, bounds the
+                // whole request; the handler's shorter per-attempt (10 s) and total (30 s) default
+                // timeouts would cut a longer one short, so they are not applied.
+                options.AttemptTimeout.TimeoutGenerator = options.TotalRequestTimeout.TimeoutGenerator =
+                    _ => new ValueTask<TimeSpan>(Timeout.InfiniteTimeSpan);
             });
 
         // Singletons are possible because the client takes a fresh HttpClient from the factory on

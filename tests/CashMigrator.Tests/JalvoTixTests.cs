@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Backoffice;
 using CashMigrator.Application.Abstractions;
 using CashMigrator.Application.Logging;
@@ -77,6 +80,32 @@ public sealed class JalvoTixTests : IDisposable
         var log = File.ReadAllText(Directory.GetFiles(_logDirectory).Single());
         Assert.Contains("JalvoTix POST api/ElementoGestion/Familia/1/10 body={\"codigo\":10}", log);
         Assert.DoesNotContain("secreta", log);
+    }
+
+    [Fact]
+    public async Task Send_waits_for_a_reply_within_the_profile_timeout()
+    {
+        // A back-office that answers after 11 s: within the profile's 60 s, past the resilience
+        // handler's 10 s per-attempt default.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var slowReply = Task.Run(async () =>
+        {
+            using var connection = await listener.AcceptTcpClientAsync();
+            var stream = connection.GetStream();
+            await stream.ReadAsync(new byte[8192], 0, 8192);
+            await Task.Delay(TimeSpan.FromSeconds(11));
+            var reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\n{}");
+            await stream.WriteAsync(reply, 0, reply.Length);
+        });
+
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var response = await _services.GetRequiredService<IJalvoTixClient>()
+            .SendAsync(Profile(baseUrl: $"http://127.0.0.1:{port}/ViewOffice"), HttpMethod.Get, "/api/Version");
+        await slowReply;
+        listener.Stop();
+
+        Assert.Equal((200, "{}"), (response.StatusCode, response.Body));
     }
 
     public void Dispose()
