@@ -120,10 +120,19 @@ public class AnalysisForm : UserControl
                 .ToList();
 
             // The journal run is created only after the inventory has succeeded, so a failed
-            // analysis leaves no run behind; a failure while saving issues leaves a run that is
-            // never completed.
+            // analysis leaves no run behind; a failure while saving issues closes the run as
+            // Failed.
             var run = await _journal.CreateRunAsync(profile.SessionLabel, profile.CodigoLocal, "PreAnalysis");
-            await _journal.SaveValidationIssuesAsync(run.Id, _inventoryReport.Issues);
+            try
+            {
+                await _journal.SaveValidationIssuesAsync(run.Id, _inventoryReport.Issues);
+            }
+            catch
+            {
+                await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed);
+                throw;
+            }
+
             await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Completed);
 
             txtLog.Text = $"Inventario generado: {_inventoryReport.Modules.Count} tablas, {_inventoryReport.Issues.Count} incidencias.";
@@ -147,25 +156,25 @@ public class AnalysisForm : UserControl
             return;
         }
 
-        // Unlike the inventory, these steps run outside the try block, so an exception while
-        // saving settings is not shown in txtLog and SetBusy is never called.
-        _mainForm.ApplyConnectionSettings();
-        await _mainForm.SaveConnectionSettingsAsync();
-        var profile = _mainForm.CurrentProfile;
-        // The confirmation appears only for the write probe and comes before SetBusy, so declining
-        // returns without ever disabling the screen.
-        if (includeWriteProbe
-            && MessageBox.Show(
-                "El sondeo de escritura solo debe ejecutarse en entorno Gartatro de pruebas. ¿Continuar?",
-                "Confirmar sondeo",
-                MessageBoxButtons.YesNo,
-                MessageBoxIcon.Warning) != DialogResult.Yes)
-        {
-            return;
-        }
-
         try
         {
+            // As in the inventory, these steps run inside the try block, so an exception while
+            // saving settings is shown in txtLog.
+            _mainForm.ApplyConnectionSettings();
+            await _mainForm.SaveConnectionSettingsAsync();
+            var profile = _mainForm.CurrentProfile;
+            // The confirmation appears only for the write probe and comes before SetBusy, so
+            // declining returns without ever disabling the screen.
+            if (includeWriteProbe
+                && MessageBox.Show(
+                    "El sondeo de escritura solo debe ejecutarse en entorno Gartatro de pruebas. ¿Continuar?",
+                    "Confirmar sondeo",
+                    MessageBoxButtons.YesNo,
+                    MessageBoxIcon.Warning) != DialogResult.Yes)
+            {
+                return;
+            }
+
             SetBusy(true, includeWriteProbe
                 ? "Sondeando API (lectura y escritura)..."
                 : "Sondeando API (GET)...");
@@ -187,7 +196,16 @@ public class AnalysisForm : UserControl
 
             var run = await _journal.CreateRunAsync(profile.SessionLabel, profile.CodigoLocal,
                 includeWriteProbe ? "ApiProbeWrite" : "ApiProbeRead");
-            await _journal.SaveApiCapabilitiesAsync(run.Id, _capabilityReport.Entries);
+            try
+            {
+                await _journal.SaveApiCapabilitiesAsync(run.Id, _capabilityReport.Entries);
+            }
+            catch
+            {
+                await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed);
+                throw;
+            }
+
             await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Completed);
 
             // Every successful probe writes its report at once, and the export button writes it
@@ -213,25 +231,33 @@ public class AnalysisForm : UserControl
     /// </summary>
     private async Task ExportReportsAsync()
     {
-        var exported = new List<string>();
-        if (_inventoryReport != null)
+        try
         {
-            exported.Add(await ReportExporter.ExportInventoryAsync(_inventoryReport));
+            var exported = new List<string>();
+            if (_inventoryReport != null)
+            {
+                exported.Add(await ReportExporter.ExportInventoryAsync(_inventoryReport));
+            }
+
+            if (_capabilityReport != null)
+            {
+                exported.Add(await ApiCapabilityProbe.ExportReportAsync(_capabilityReport));
+            }
+
+            txtLog.Text = exported.Count == 0
+                ? "No hay informes para exportar. Ejecute preanálisis o sondeo API primero."
+                : string.Join(Environment.NewLine, exported.Select(p => $"Exportado: {p}"));
+
+            if (exported.Count > 0)
+            {
+                MessageBox.Show(string.Join(Environment.NewLine, exported), "Informes exportados",
+                    MessageBoxButtons.OK, MessageBoxIcon.Information);
+            }
         }
-
-        if (_capabilityReport != null)
+        catch (Exception ex)
         {
-            exported.Add(await ApiCapabilityProbe.ExportReportAsync(_capabilityReport));
-        }
-
-        txtLog.Text = exported.Count == 0
-            ? "No hay informes para exportar. Ejecute preanálisis o sondeo API primero."
-            : string.Join(Environment.NewLine, exported.Select(p => $"Exportado: {p}"));
-
-        if (exported.Count > 0)
-        {
-            MessageBox.Show(string.Join(Environment.NewLine, exported), "Informes exportados",
-                MessageBoxButtons.OK, MessageBoxIcon.Information);
+            txtLog.Text = $"Error al exportar informes: {ex.Message}";
+            _mainForm?.SetStatus("Error al exportar informes.");
         }
     }
 

@@ -17,6 +17,7 @@ public partial class ConnectionForm : UserControl
     private MainForm? _mainForm;
     private bool _suppressSelectionEvents;
     private bool _suppressInvalidate;
+    private readonly Dictionary<FontStyle, Font> _resultFonts = new();
 
     public ConnectionForm()
     {
@@ -138,13 +139,13 @@ public partial class ConnectionForm : UserControl
         }
 
         var profile = _mainForm.CurrentProfile;
-        // A null from an empty combo keeps the stored code, so a saved selection survives until a
-        // catalog with items is bound. The names use no such fallback and become null.
+        // A null from an empty combo keeps the stored code and name, so a saved selection survives
+        // until a catalog with items is bound.
         profile.CodigoLocal = GetSelectedCode(cboCodigoLocal) ?? profile.CodigoLocal;
         profile.GartatroEmpresa = GetSelectedCode(cboEmpresa) ?? profile.GartatroEmpresa;
         profile.GartatroRestaurante = GetSelectedCode(cboRestaurante) ?? profile.GartatroRestaurante;
-        profile.GartatroEmpresaNombre = GetSelectedName(cboEmpresa);
-        profile.GartatroRestauranteNombre = GetSelectedName(cboRestaurante);
+        profile.GartatroEmpresaNombre = cboEmpresa.SelectedItem is null ? profile.GartatroEmpresaNombre : GetSelectedName(cboEmpresa);
+        profile.GartatroRestauranteNombre = cboRestaurante.SelectedItem is null ? profile.GartatroRestauranteNombre : GetSelectedName(cboRestaurante);
     }
 
     public void RefreshCatalog(SessionCatalog catalog)
@@ -509,6 +510,15 @@ public partial class ConnectionForm : UserControl
     private void PopulateLocales(IReadOnlyList<NamedCode> locales, bool sqlSuccess)
     {
         flpLocales.SuspendLayout();
+        // The rows built on an earlier refresh are disposed with their fonts; the placeholder is
+        // reused.
+        foreach (var old in flpLocales.Controls.OfType<Label>().Where(l => l != lblLocalesPlaceholder).ToList())
+        {
+            var font = old.Font;
+            old.Dispose();
+            font.Dispose();
+        }
+
         flpLocales.Controls.Clear();
 
         // On an empty list, the placeholder label is put back because Controls.Clear removed it.
@@ -559,10 +569,12 @@ public partial class ConnectionForm : UserControl
         {
             flpGartatroDestino.Controls.Remove(ctrl);
             // The placeholder is reused across refreshes and must not be disposed. Every other
-            // removed row was created here, is owned by this method and is disposed.
+            // removed row was created here, is owned by this method and is disposed with its font.
             if (ctrl != lblGartatroRestaurantesPlaceholder)
             {
+                var font = ctrl.Font;
                 ctrl.Dispose();
+                font.Dispose();
             }
         }
 
@@ -665,11 +677,12 @@ public partial class ConnectionForm : UserControl
 
     private static void BindCombo(ComboBox combo, IReadOnlyList<NamedCode> items, int preferredCode)
     {
+        // Setting DataSource to null first forces a full rebind even when the new list equals the
+        // old one. It also clears DisplayMember, so DisplayMember and ValueMember are set after it
+        // and before binding, so the items show Display.
+        combo.DataSource = null;
         combo.DisplayMember = nameof(NamedCode.Display);
         combo.ValueMember = nameof(NamedCode.Code);
-        // Setting DataSource to null first forces a full rebind even when the new list equals the
-        // old one. DisplayMember and ValueMember are set before binding so the items show Display.
-        combo.DataSource = null;
         combo.DataSource = items.ToList();
 
         if (items.Count == 0)
@@ -706,19 +719,20 @@ public partial class ConnectionForm : UserControl
 
         // The empresa is stored first so that RefreshRestaurantes reads the new code from the
         // combo. The events are then suppressed while the restaurant combo is rebound. The second
-        // apply picks up the restaurant chosen by BindCombo, because the suppressed combo event
-        // does not write it.
+        // apply, once they are no longer suppressed, picks up the restaurant chosen by BindCombo,
+        // because the suppressed combo event does not write it.
         ApplySelectionToProfile();
         _suppressSelectionEvents = true;
         try
         {
             RefreshRestaurantes(_mainForm.Catalog);
-            ApplySelectionToProfile();
         }
         finally
         {
             _suppressSelectionEvents = false;
         }
+
+        ApplySelectionToProfile();
     }
 
     private void AdjustLocalesScroll()
@@ -798,9 +812,14 @@ public partial class ConnectionForm : UserControl
         rtbResults.SelectionStart = rtbResults.TextLength;
         rtbResults.SelectionLength = 0;
         rtbResults.SelectionColor = color;
-        // A new Font is built for each fragment, derived from the box's font with the requested
-        // style.
-        rtbResults.SelectionFont = new Font(rtbResults.Font, style);
+        // One Font per style, derived from the box's font, is built once and serves every later
+        // fragment of that style.
+        if (!_resultFonts.TryGetValue(style, out var font))
+        {
+            _resultFonts[style] = font = new Font(rtbResults.Font, style);
+        }
+
+        rtbResults.SelectionFont = font;
         rtbResults.AppendText(text);
         rtbResults.SelectionFont = rtbResults.Font;
         rtbResults.SelectionColor = LabelColor;

@@ -236,52 +236,77 @@ public partial class LogForm : UserControl
 
         var runId = _selectedRunId.Value;
 
-        // Indexes follow cboDetailKind's items: 1 is issues, 2 is API capabilities, and 0 or
-        // anything else falls back to key mappings.
-        switch (cboDetailKind.SelectedIndex)
+        // A query that ends after another run was selected is dropped, so only the selected run's
+        // detail is shown. A failed query is reported as RefreshAsync reports one.
+        try
         {
-            case 1:
+            // Indexes follow cboDetailKind's items: 1 is issues, 2 is API capabilities, and 0 or
+            // anything else falls back to key mappings.
+            switch (cboDetailKind.SelectedIndex)
             {
-                var issues = await _journal.GetValidationIssuesAsync(runId);
-                dgvDetail.DataSource = issues.Select(i => new
+                case 1:
                 {
-                    i.Module,
-                    Severidad = i.Severity.ToString(),
-                    i.Code,
-                    i.Message,
-                    i.SourceKey
-                }).ToList();
-                lblDetailTitle.Text = $"Incidencias: {issues.Count}";
-                break;
-            }
-            case 2:
-            {
-                var caps = await _journal.GetApiCapabilitiesAsync(runId);
-                dgvDetail.DataSource = caps.Select(c => new
+                    var issues = await _journal.GetValidationIssuesAsync(runId);
+                    if (_selectedRunId != runId)
+                    {
+                        return;
+                    }
+
+                    dgvDetail.DataSource = issues.Select(i => new
+                    {
+                        i.Module,
+                        Severidad = i.Severity.ToString(),
+                        i.Code,
+                        i.Message,
+                        i.SourceKey
+                    }).ToList();
+                    lblDetailTitle.Text = $"Incidencias: {issues.Count}";
+                    break;
+                }
+                case 2:
                 {
-                    c.ResourcePath,
-                    c.HttpMethod,
-                    Estado = c.Status.ToString(),
-                    c.HttpStatus,
-                    c.Notes
-                }).ToList();
-                lblDetailTitle.Text = $"Capacidades API: {caps.Count}";
-                break;
-            }
-            default:
-            {
-                var mappings = await _journal.GetKeyMappingsAsync(runId);
-                dgvDetail.DataSource = mappings.Select(m => new
+                    var caps = await _journal.GetApiCapabilitiesAsync(runId);
+                    if (_selectedRunId != runId)
+                    {
+                        return;
+                    }
+
+                    dgvDetail.DataSource = caps.Select(c => new
+                    {
+                        c.ResourcePath,
+                        c.HttpMethod,
+                        Estado = c.Status.ToString(),
+                        c.HttpStatus,
+                        c.Notes
+                    }).ToList();
+                    lblDetailTitle.Text = $"Capacidades API: {caps.Count}";
+                    break;
+                }
+                default:
                 {
-                    m.EntityType,
-                    m.SourceKey,
-                    m.DestinationKey,
-                    Estado = m.Status.ToString(),
-                    m.Notes
-                }).ToList();
-                lblDetailTitle.Text = $"Mapeos: {mappings.Count}";
-                break;
+                    var mappings = await _journal.GetKeyMappingsAsync(runId);
+                    if (_selectedRunId != runId)
+                    {
+                        return;
+                    }
+
+                    dgvDetail.DataSource = mappings.Select(m => new
+                    {
+                        m.EntityType,
+                        m.SourceKey,
+                        m.DestinationKey,
+                        Estado = m.Status.ToString(),
+                        m.Notes
+                    }).ToList();
+                    lblDetailTitle.Text = $"Mapeos: {mappings.Count}";
+                    break;
+                }
             }
+        }
+        catch (Exception ex)
+        {
+            _mainForm?.SetStatus("Error al cargar el detalle del diario.");
+            MessageBox.Show(ex.Message, "Log", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 

@@ -2293,6 +2293,7 @@ public class MigrationForm : UserControl
                     // Each step is awaited in isolation, so one failing step is recorded and the
                     // loop moves on. This matches the "se continúa con el siguiente" promise in
                     // the confirmation dialog.
+                    _lastStepElapsed = TimeSpan.Zero;
                     await step.Execute();
                     // _lastReport and _lastStepElapsed are read right after the step, because
                     // CompleteExecuteAsync stores the step's report and duration in these fields
@@ -2301,9 +2302,9 @@ public class MigrationForm : UserControl
                 }
                 catch (Exception ex)
                 {
-                    // _lastStepElapsed still holds this step's duration here, because
-                    // CompleteExecuteAsync sets it in a finally block even when the service
-                    // throws.
+                    // _lastStepElapsed holds this step's duration here, because CompleteExecuteAsync
+                    // sets it in a finally block even when the service throws; a step that throws
+                    // before CompleteExecuteAsync runs keeps the zero set above.
                     results.Add(BatchStepResult.FromException(step.Number, step.Name, ex, _lastStepElapsed));
                 }
             }

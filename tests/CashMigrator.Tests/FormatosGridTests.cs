@@ -76,6 +76,6 @@ public sealed class FormatosGridTests : IDisposable
             saved!.FormatosDefinidos.Select(f => f.Nombre + "|" + f.PrefijoDescripcion));
     }
 
-    private static IEnumerable<Control> All(Control parent) =>
+    internal static IEnumerable<Control> All(Control parent) =>
         parent.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
 }
