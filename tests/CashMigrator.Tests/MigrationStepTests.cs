@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using CashMigrator.Application.Abstractions;
 using CashMigrator.Application.Migration;
 using CashMigrator.Domain;
 using static CashMigrator.Domain.CatalogEntityKind;
@@ -8,7 +9,8 @@ namespace CashMigrator.Tests;
 
 /// <summary>
 /// One test per migration step, each on a fresh back-office: preview, simulation, a first write
-/// and a second write, through the services as the Migration screen resolves them.
+/// and a second write, through the services as the Migration screen resolves them; then a few
+/// cases of single steps.
 /// </summary>
 public abstract class StepTests : IDisposable
 {
@@ -133,6 +135,26 @@ public sealed class ModifierStepTests : StepTests
     [Fact] public Task Step12_grupos_modificadores_y_combinados() => Check<GrupoModificadorMigrationService>(new[] { GrupoModificador, GrupoCombinado });
 
     [Fact]
+    public async Task Step12_a_cancel_while_items_are_sent_stops_the_step_and_closes_its_run_as_failed()
+    {
+        using var cancel = new CancellationTokenSource();
+        var reported = new List<MigrationProgress>();
+        var progress = new SyncProgress(p =>
+        {
+            reported.Add(p);
+            if (p.Current == 2)
+                cancel.Cancel();
+        });
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            App.Get<GrupoModificadorMigrationService>().ExecuteAsync(App.Profile(), progress, cancel.Token));
+
+        Assert.True(reported.Count == 2 && reported[0].Total > 2, string.Join(", ", reported));
+        var run = (await App.Get<IMigrationJournal>().GetRunsAsync()).First(r => r.Mode == "GrupoModificadorWrite");
+        Assert.Equal(MigrationRunStatus.Failed, run.Status);
+    }
+
+    [Fact]
     public async Task Step13_articulos_modificadores_y_combinados()
     {
         await Run<ArticuloMigrationService>();
@@ -154,6 +176,11 @@ public sealed class ModifierStepTests : StepTests
         await Run<ArticuloMigrationService>();
         await Run<GrupoModificadorMigrationService>();
         await Check<ArticuloFormatoMigrationService>(new[] { Formato, ArticuloFormato });
+    }
+
+    private sealed class SyncProgress(Action<MigrationProgress> report) : IProgress<MigrationProgress>
+    {
+        public void Report(MigrationProgress value) => report(value);
     }
 }
 

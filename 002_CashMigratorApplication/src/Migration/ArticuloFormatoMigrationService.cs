@@ -109,7 +109,7 @@ public sealed class ArticuloFormatoMigrationService
         }
         catch
         {
-            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, cancellationToken);
+            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, CancellationToken.None);
             throw;
         }
     }
@@ -687,7 +687,7 @@ public sealed class ArticuloFormatoMigrationService
                 return;
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Error migrando formato/combinado para destino {Codigo}", item.DestinationCodigo);
             item.Status = MigrationItemStatus.Failed;

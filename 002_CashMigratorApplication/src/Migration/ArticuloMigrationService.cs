@@ -113,7 +113,7 @@ public sealed class ArticuloMigrationService
         }
         catch
         {
-            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, cancellationToken);
+            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, CancellationToken.None);
             throw;
         }
     }
@@ -374,7 +374,7 @@ public sealed class ArticuloMigrationService
                 item.Notes = AppendNote(item.Notes, $"POST falló HTTP {created.StatusCode}: {Truncate(created.Body)}");
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Error migrando artículo {Codigo}", item.DestinationCodigo);
             item.Status = MigrationItemStatus.Error;

@@ -144,7 +144,7 @@ public sealed class CatalogHierarchyMigrationService
         }
         catch
         {
-            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.CompletedWithErrors, cancellationToken);
+            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.CompletedWithErrors, CancellationToken.None);
             throw;
         }
     }
@@ -404,7 +404,7 @@ public sealed class CatalogHierarchyMigrationService
                 item.Notes = $"POST falló HTTP {postResponse.StatusCode}: {Truncate(postResponse.Body)}";
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Error migrando {Entity} {Codigo}", item.EntityKind, item.DestinationCodigo);
             item.Status = MigrationItemStatus.Failed;

@@ -119,7 +119,7 @@ public sealed class ClienteMigrationService
 		}
 		catch
 		{
-			await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, cancellationToken);
+			await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, CancellationToken.None);
 			throw;
 		}
 	}
@@ -420,7 +420,7 @@ public sealed class ClienteMigrationService
 				item.Notes = $"POST falló HTTP {response.StatusCode}: {Truncate(response.Body)}";
 			}
 		}
-		catch (Exception ex)
+		catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
 		{
 			_logger.LogWarning(ex, "Error migrando Cliente {Codigo}", item.DestinationCodigo);
 			item.Status = MigrationItemStatus.Error;

@@ -103,9 +103,8 @@ public sealed class ConceptoEntradaSalidaMigrationService
         catch
         {
             // Any exception, cancellation included, closes the run with warnings before being
-            // rethrown; it passes the same token, so after a cancel this call may itself be
-            // cancelled.
-            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.CompletedWithWarnings, cancellationToken);
+            // rethrown; it passes no token, so a cancelled run is still closed.
+            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.CompletedWithWarnings, CancellationToken.None);
             throw;
         }
     }
@@ -200,7 +199,7 @@ public sealed class ConceptoEntradaSalidaMigrationService
             item.Status = MigrationItemStatus.Error;
             item.Notes = AppendNote(item.Notes, $"POST falló HTTP {postResponse.StatusCode}: {Truncate(postResponse.Body)}");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Error migrando ConceptoEntradaSalida {Codigo}", item.DestinationCodigo);
             item.Status = MigrationItemStatus.Error;

@@ -119,9 +119,8 @@ public sealed class ConfigCabeceraPieTicketMigrationService
         }
         catch
         {
-            // The same token is passed here. If cancellation caused the failure, this call may
-            // throw as well and replace the original exception.
-            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, cancellationToken);
+            // No token is passed here, so a cancelled run is still closed as Failed.
+            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, CancellationToken.None);
             throw;
         }
     }
@@ -293,7 +292,7 @@ public sealed class ConfigCabeceraPieTicketMigrationService
             item.Status = MigrationItemStatus.Failed;
             item.Notes = AppendNote(item.Notes, $"POST falló HTTP {created.StatusCode}: {Truncate(created.Body)}");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             // The line's notes are replaced by the exception message, which discards the mapping
             // details collected so far.

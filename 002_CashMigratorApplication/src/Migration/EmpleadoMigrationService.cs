@@ -112,7 +112,7 @@ public sealed class EmpleadoMigrationService
         }
         catch
         {
-            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, cancellationToken);
+            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, CancellationToken.None);
             throw;
         }
     }
@@ -246,7 +246,7 @@ public sealed class EmpleadoMigrationService
             item.Status = MigrationItemStatus.Failed;
             item.Notes = $"POST falló HTTP {post.StatusCode}: {Truncate(post.Body)}";
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Error migrando Empleado {Codigo}", item.DestinationCodigo);
             item.Status = MigrationItemStatus.Failed;

@@ -110,7 +110,7 @@ public sealed class GrupoArticuloDesgloseMigrationService
         }
         catch
         {
-            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, cancellationToken);
+            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, CancellationToken.None);
             throw;
         }
     }
@@ -227,7 +227,7 @@ public sealed class GrupoArticuloDesgloseMigrationService
             item.Status = MigrationItemStatus.Failed;
             item.Notes = $"POST falló HTTP {post.StatusCode}: {Truncate(post.Body)}";
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Error migrando Desglose grupo {Grupo} art {Art}", item.ParentCodigo, item.DestinationCodigo);
             item.Status = MigrationItemStatus.Failed;

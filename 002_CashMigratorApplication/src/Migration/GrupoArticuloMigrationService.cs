@@ -101,7 +101,7 @@ public sealed class GrupoArticuloMigrationService
         }
         catch
         {
-            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, cancellationToken);
+            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, CancellationToken.None);
             throw;
         }
     }
@@ -218,7 +218,7 @@ public sealed class GrupoArticuloMigrationService
             item.Status = MigrationItemStatus.Invalid;
             item.Notes = $"POST falló HTTP {postResponse.StatusCode}: {Truncate(postResponse.Body)}";
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Error migrando GrupoArticulo {Codigo}", item.DestinationCodigo);
             item.Status = MigrationItemStatus.Invalid;

@@ -118,7 +118,7 @@ public sealed class GrupoModificadorDesgloseMigrationService
         }
         catch
         {
-            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, cancellationToken);
+            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, CancellationToken.None);
             throw;
         }
     }
@@ -342,7 +342,7 @@ public sealed class GrupoModificadorDesgloseMigrationService
             item.Status = MigrationItemStatus.Failed;
             item.Notes = $"POST falló HTTP {postResponse.StatusCode}: {Truncate(postResponse.Body)}";
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Error migrando {Label} {Codigo} (Extra {Extra})", label, item.DestinationCodigo, item.ParentCodigo);
             item.Status = MigrationItemStatus.Failed;

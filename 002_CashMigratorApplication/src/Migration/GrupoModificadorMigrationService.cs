@@ -114,9 +114,9 @@ public sealed class GrupoModificadorMigrationService
         }
         catch
         {
-            // Any exception, including cancellation thrown outside an item, closes the run as
-            // Failed and is then rethrown to the caller.
-            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, cancellationToken);
+            // Any exception, cancellation included, closes the run as Failed and is then rethrown
+            // to the caller.
+            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, CancellationToken.None);
             throw;
         }
     }
@@ -279,10 +279,10 @@ public sealed class GrupoModificadorMigrationService
                 item.Notes = $"POST falló HTTP {postResponse.StatusCode}: {Truncate(postResponse.Body)}";
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
-            // OperationCanceledException is also caught here, so cancellation during a request is
-            // recorded as this item's error and the loop goes on.
+            // A cancellation by the caller is not caught here and stops the run; a request that
+            // times out is recorded as this item's error and the loop goes on.
             _logger.LogWarning(ex, "Error migrando {Label} {Codigo}", label, item.DestinationCodigo);
             item.Status = MigrationItemStatus.Error;
             item.Notes = ex.Message;

@@ -108,7 +108,7 @@ public sealed class GrupoTarifasMigrationService
         catch
         {
             // Exceptions outside the per-item handling close the run as Failed and are rethrown.
-            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, cancellationToken);
+            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, CancellationToken.None);
             throw;
         }
     }
@@ -230,10 +230,10 @@ public sealed class GrupoTarifasMigrationService
                 item.Notes = $"POST falló HTTP {postResponse.StatusCode}: {Truncate(postResponse.Body)}";
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
-            // This also catches OperationCanceledException from a request, recording it as this
-            // item's error while the loop continues.
+            // A cancellation by the caller is not caught here and stops the run; a request that
+            // times out is recorded as this item's error while the loop continues.
             _logger.LogWarning(ex, "Error migrando GrupoTarifas {Codigo}", item.DestinationCodigo);
             item.Status = MigrationItemStatus.Error;
             item.Notes = ex.Message;

@@ -125,7 +125,7 @@ public sealed class ImpresoraFisicaMigrationService
         {
             // The run is closed as CompletedWithErrors before the exception propagates. If the
             // failure happened before SaveKeyMappingsAsync, the run has no key mappings.
-            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.CompletedWithErrors, cancellationToken);
+            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.CompletedWithErrors, CancellationToken.None);
             throw;
         }
     }
@@ -426,7 +426,7 @@ public sealed class ImpresoraFisicaMigrationService
             item.Status = MigrationItemStatus.Failed;
             item.Notes = AppendNote(item.Notes, $"POST falló HTTP {post.StatusCode}: {Truncate(post.Body)}");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Error migrando {Label} {Codigo}", label, item.DestinationCodigo);
             item.Status = MigrationItemStatus.Failed;

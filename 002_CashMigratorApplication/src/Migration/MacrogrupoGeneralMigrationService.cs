@@ -126,7 +126,7 @@ public sealed class MacrogrupoGeneralMigrationService
         }
         catch
         {
-            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, cancellationToken);
+            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, CancellationToken.None);
             throw;
         }
     }
@@ -280,7 +280,7 @@ public sealed class MacrogrupoGeneralMigrationService
             item.Status = MigrationItemStatus.Failed;
             item.Notes = $"POST falló HTTP {postResponse.StatusCode}: {Truncate(postResponse.Body)}";
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Error migrando {Kind} {Codigo}", item.EntityKind, item.DestinationCodigo);
             item.Status = MigrationItemStatus.Failed;

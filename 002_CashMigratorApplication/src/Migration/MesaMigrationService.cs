@@ -100,7 +100,7 @@ public sealed class MesaMigrationService
         }
         catch
         {
-            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, cancellationToken);
+            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, CancellationToken.None);
             throw;
         }
     }
@@ -274,7 +274,7 @@ public sealed class MesaMigrationService
             item.Status = MigrationItemStatus.Failed;
             item.Notes = $"POST falló HTTP {created.StatusCode}: {Truncate(created.Body)}";
         }
-        catch (Exception exception)
+        catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(exception, "Error migrando {Label} {Sala}/{Mesa}", label, item.ParentCodigo, item.DestinationCodigo);
             item.Status = MigrationItemStatus.Failed;

@@ -112,9 +112,8 @@ public sealed class ModificadorGrupoDesgloseMigrationService
         }
         catch
         {
-            // Passes the same token, so a cancelled run may fail to record its Failed status and
-            // surface that exception instead.
-            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, cancellationToken);
+            // Passes no token, so a cancelled run still records its Failed status.
+            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, CancellationToken.None);
             throw;
         }
     }
@@ -325,7 +324,7 @@ public sealed class ModificadorGrupoDesgloseMigrationService
                 item.Notes = $"POST falló HTTP {create.StatusCode}: {Truncate(create.Body)}";
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Error migrando Modificador/Grupo/Desglose grupo {Grupo} mod {Mod}", item.ParentCodigo, item.DestinationCodigo);
             item.Status = MigrationItemStatus.ReviewRequired;

@@ -82,10 +82,8 @@ public sealed class PostMigrationChecklistService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error generando checklist post-migración");
-            // Uses the caller's token. If the failure was a cancellation, this call may itself
-            // throw, which would hide the original exception and leave the run without a final
-            // status.
-            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Faulted, cancellationToken);
+            // Passes no token, so a cancelled run still gets its final status.
+            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Faulted, CancellationToken.None);
             throw;
         }
     }

@@ -105,7 +105,7 @@ public sealed class SalaMigrationService
         }
         catch
         {
-            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, cancellationToken);
+            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, CancellationToken.None);
             throw;
         }
     }
@@ -413,7 +413,7 @@ public sealed class SalaMigrationService
             item.Status = MigrationItemStatus.Failed;
             item.Notes = $"POST falló HTTP {created.StatusCode}: {Truncate(created.Body)}";
         }
-        catch (Exception exception)
+        catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(exception, "Error migrando {Label} {Codigo}", label, item.DestinationCodigo);
             item.Status = MigrationItemStatus.Failed;

@@ -131,7 +131,7 @@ public sealed class TipoEmpleadoMigrationService
         }
         catch
         {
-            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.CompletedWithErrors, cancellationToken);
+            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.CompletedWithErrors, CancellationToken.None);
             throw;
         }
     }
@@ -248,7 +248,7 @@ public sealed class TipoEmpleadoMigrationService
                 item.Notes = $"POST falló HTTP {postResponse.StatusCode}: {Truncate(postResponse.Body)}";
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             // The logged exception keeps the stack trace, while only its message is stored in the
             // item notes.

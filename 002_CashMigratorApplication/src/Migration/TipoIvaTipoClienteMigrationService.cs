@@ -119,7 +119,7 @@ public sealed class TipoIvaTipoClienteMigrationService
         }
         catch
         {
-            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.CompletedWithErrors, cancellationToken);
+            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.CompletedWithErrors, CancellationToken.None);
             throw;
         }
     }
@@ -330,7 +330,7 @@ public sealed class TipoIvaTipoClienteMigrationService
             item.Status = MigrationItemStatus.Error;
             item.Notes = AppendNote(item.Notes, $"POST falló HTTP {postResponse.StatusCode}: {Truncate(postResponse.Body)}");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Error migrando {Label} {Codigo}", label, item.DestinationCodigo);
             item.Status = MigrationItemStatus.Error;

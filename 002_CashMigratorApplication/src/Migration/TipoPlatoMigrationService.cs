@@ -108,9 +108,9 @@ public sealed class TipoPlatoMigrationService
         }
         catch
         {
-            // This uses the same token, so a cancelled run may fail to record its Failed status
-            // here, and the cancellation exception is what propagates.
-            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, cancellationToken);
+            // This passes no token, so a cancelled run still records its Failed status here
+            // before the cancellation propagates.
+            await _journal.CompleteRunAsync(run.Id, MigrationRunStatus.Failed, CancellationToken.None);
             throw;
         }
     }
@@ -229,7 +229,7 @@ public sealed class TipoPlatoMigrationService
                 item.Notes = $"POST falló HTTP {create.StatusCode}: {Truncate(create.Body)}";
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Error migrando TipoPlato {Codigo}", item.DestinationCodigo);
             item.Status = MigrationItemStatus.Failure;
