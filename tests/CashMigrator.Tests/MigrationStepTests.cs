@@ -51,6 +51,13 @@ public abstract class StepTests : IDisposable
         Assert.Equal(first.Items.Select(i => Sent(i) ? rerun : i.Status), second.Items.Select(i => i.Status));
     }
 
+    /// <summary>The entity types a simulated run of a step journals its mappings under, in order.</summary>
+    protected async Task<string[]> JournaledTypes<T>() where T : notnull
+    {
+        var run = await Call<T>("ExecuteAsync", simulation: true);
+        return (await App.Get<IMigrationJournal>().GetKeyMappingsAsync(run.RunId)).Select(m => m.EntityType).Distinct().ToArray();
+    }
+
     private static bool Sent(CatalogMigrationItem item) => item.Status is MigrationItemStatus.Created or MigrationItemStatus.Updated;
 
     /// <summary>Articles are written at Articulo/{codigo}/{empresa} and read at Articulo/{empresa}/{codigo}.</summary>
@@ -92,6 +99,10 @@ public sealed class CatalogStepTests : StepTests
     [Fact] public Task Step05_tipos_de_plato() => Check<TipoPlatoMigrationService>(new[] { TipoPlato }, MigrationItemStatus.Skipped);
 
     [Fact] public Task Step06_grupos_de_tarifas() => Check<GrupoTarifasMigrationService>(new[] { GrupoTarifas });
+
+    [Fact]
+    public async Task Step06_tariff_groups_are_journaled_as_tariff_groups() =>
+        Assert.Equal(new[] { nameof(GrupoTarifas) }, await JournaledTypes<GrupoTarifasMigrationService>());
 
     [Fact]
     public async Task Step07_articulos()
@@ -169,6 +180,11 @@ public sealed class ModifierStepTests : StepTests
         await Run<GrupoModificadorDesgloseMigrationService>();
         await Check<ModificadorGrupoDesgloseMigrationService>(new[] { ModificadorGrupoDesglose, SubfamiliaGrupoModificador });
     }
+
+    [Fact]
+    public async Task Step14_subfamily_links_are_journaled_apart_from_group_rows() =>
+        Assert.Equal(new[] { ModificadorGrupoDesglose.ToString(), SubfamiliaGrupoModificador.ToString() },
+            await JournaledTypes<ModificadorGrupoDesgloseMigrationService>());
 
     [Fact]
     public async Task Step15_formatos_combinados_y_menus()

@@ -88,7 +88,7 @@ public sealed class GrupoTarifasMigrationService
             // code 12 it is "5:12".
             var mappings = items.Select(i => new KeyMappingRecord
             {
-                EntityType = CatalogEntityKind.CondicionesPago.ToString(),
+                EntityType = nameof(CatalogEntityKind.GrupoTarifas),
                 SourceKey = $"{profile.CodigoLocal}:{i.SourceCodigo}",
                 DestinationKey = $"{i.DestinationEmpresa}:{i.DestinationCodigo}",
                 PayloadHash = ComputeHash(i.PayloadJson),
@@ -125,7 +125,7 @@ public sealed class GrupoTarifasMigrationService
     {
         var item = new CatalogMigrationItem
         {
-            EntityKind = CatalogEntityKind.CondicionesPago,
+            EntityKind = CatalogEntityKind.GrupoTarifas,
             SourceCodigo = row.Codigo,
             SourceDescripcion = row.Nombre,
             DestinationEmpresa = profile.GartatroEmpresa,

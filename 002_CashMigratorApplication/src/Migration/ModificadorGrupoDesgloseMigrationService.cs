@@ -96,7 +96,7 @@ public sealed class ModificadorGrupoDesgloseMigrationService
             // without a destination code contribute a key with an empty or default segment.
             var mappings = items.Select(i => new KeyMappingRecord
             {
-                EntityType = CatalogEntityKind.ModificadorGrupoDesglose.ToString(),
+                EntityType = i.EntityKind.ToString(),
                 SourceKey = $"{profile.CodigoLocal}:{i.ParentCodigo}:{i.SourceCodigo}:{i.DestinationCodigo}",
                 DestinationKey = $"{i.DestinationEmpresa}:{i.ParentCodigo}:{i.DestinationCodigo}:{DivisaPorDefecto}",
                 PayloadHash = ComputeHash(i.PayloadJson),
