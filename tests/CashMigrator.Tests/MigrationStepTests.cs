@@ -3,6 +3,8 @@ using System.Text.RegularExpressions;
 using CashMigrator.Application.Abstractions;
 using CashMigrator.Application.Migration;
 using CashMigrator.Domain;
+using CashMigrator.Infrastructure.SqlServer;
+using Dapper;
 using static CashMigrator.Domain.CatalogEntityKind;
 
 namespace CashMigrator.Tests;
@@ -217,6 +219,38 @@ public sealed class FloorPlanStepTests : StepTests
 public sealed class CustomerAndTicketStepTests : StepTests
 {
     [Fact] public Task Step18_clientes() => Check<ClienteMigrationService>(new[] { Cliente });
+
+    [Fact]
+    public async Task Step18_refused_clients_keep_their_origin_in_the_journal()
+    {
+        var report = await App.Get<ClienteMigrationService>().ExecuteAsync(App.Profile(key: "otra"));
+
+        var keys = (await App.Get<IMigrationJournal>().GetKeyMappingsAsync(report.RunId)).Select(m => m.SourceKey);
+        Assert.All(report.Items, i => Assert.Equal(401, i.HttpStatus));
+        Assert.Equal(report.Items.Count, keys.Distinct().Count());
+    }
+
+    [Fact]
+    public async Task Step18_delivery_codes_stay_clear_of_large_en_cuenta_codes()
+    {
+        // Store 2 gets en-cuenta client 10001 and delivery client 1, which the default offsets both put at 20001.
+        var profile = App.Profile();
+        profile.CodigoLocal = 2;
+        using var datos = SqlConnectionFactory.CreateDatosConnection(profile);
+        const string columns = " (CodigoLocal, Codigo, Nombre) VALUES (@CodigoLocal, @Codigo, @Nombre)";
+        datos.Execute("INSERT INTO ClienteEnCuenta" + columns, new { profile.CodigoLocal, Codigo = 10001, Nombre = "Grande" });
+        datos.Execute("INSERT INTO Delivery_Cliente" + columns, new { profile.CodigoLocal, Codigo = 1, Nombre = "Ana" });
+        try
+        {
+            var preview = await App.Get<ClienteMigrationService>().PreviewAsync(profile);
+
+            Assert.Equal(2, preview.Items.Select(i => i.DestinationCodigo).Distinct().Count());
+        }
+        finally
+        {
+            datos.Execute("DELETE FROM ClienteEnCuenta WHERE CodigoLocal = @CodigoLocal; DELETE FROM Delivery_Cliente WHERE CodigoLocal = @CodigoLocal", new { profile.CodigoLocal });
+        }
+    }
 
     [Fact] public Task Step19_conceptos_entrada_salida() => Check<ConceptoEntradaSalidaMigrationService>(new[] { ConceptoEntradaSalida });
 

@@ -133,10 +133,12 @@ public sealed class ClienteMigrationService
 		var delivery = await _sourceReader.ReadDeliveryClientesAsync(profile, cancellationToken);
 		var maxTicket = await _sourceReader.ReadMaxClienteTicketCodigoAsync(profile, cancellationToken);
 
-		// Both offsets are derived from the highest ClienteTicket code, each against its own
-		// default.
+		// Both offsets are derived against their own default: the en-cuenta one from the highest
+		// ClienteTicket code, the delivery one from the highest en-cuenta destination code (or the
+		// highest ClienteTicket code when there are no en-cuenta clients).
 		var enCuentaOffset = ResolveOffset(EnCuentaOffsetPorDefecto, maxTicket);
-		var deliveryOffset = ResolveOffset(DeliveryOffsetPorDefecto, maxTicket);
+		var deliveryOffset = ResolveOffset(DeliveryOffsetPorDefecto,
+			enCuenta.Count == 0 ? maxTicket : Math.Max(maxTicket ?? 0, enCuentaOffset + enCuenta.Max(r => r.Codigo)));
 
 		var items = new List<CatalogMigrationItem>();
 		items.AddRange(tickets.Select(row => BuildClienteTicket(row, profile)));
@@ -290,7 +292,7 @@ public sealed class ClienteMigrationService
 		if (candidato is < 1 or > int.MaxValue)
 		{
 			item.Status = MigrationItemStatus.Error;
-			item.Notes = $"Codigo destino {candidato} no cabe en int (Codigo={sourceCodigo}, offset={offset}).";
+			item.Notes = $"Origen={origen}. Codigo destino {candidato} no cabe en int (Codigo={sourceCodigo}, offset={offset}).";
 			item.PayloadJson = "{}";
 			item.ResourcePath = string.Empty;
 			return item;
@@ -375,7 +377,7 @@ public sealed class ClienteMigrationService
 			{
 				item.HttpStatus = existing.StatusCode;
 				item.Status = MigrationItemStatus.Error;
-				item.Notes = "API key rechazada al consultar Cliente.";
+				item.Notes = $"{item.Notes} API key rechazada al consultar Cliente.";
 				return;
 			}
 
@@ -402,7 +404,7 @@ public sealed class ClienteMigrationService
 				    updated.StatusCode is not ((int)HttpStatusCode.NotFound or (int)HttpStatusCode.MethodNotAllowed))
 				{
 					item.Status = MigrationItemStatus.Error;
-					item.Notes = $"PUT falló HTTP {updated.StatusCode}: {Truncate(updated.Body)}";
+					item.Notes = $"{item.Notes} PUT falló HTTP {updated.StatusCode}: {Truncate(updated.Body)}";
 					return;
 				}
 			}
@@ -417,14 +419,14 @@ public sealed class ClienteMigrationService
 			else
 			{
 				item.Status = MigrationItemStatus.Error;
-				item.Notes = $"POST falló HTTP {response.StatusCode}: {Truncate(response.Body)}";
+				item.Notes = $"{item.Notes} POST falló HTTP {response.StatusCode}: {Truncate(response.Body)}";
 			}
 		}
 		catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
 		{
 			_logger.LogWarning(ex, "Error migrando Cliente {Codigo}", item.DestinationCodigo);
 			item.Status = MigrationItemStatus.Error;
-			item.Notes = ex.Message;
+			item.Notes = $"{item.Notes} {ex.Message}";
 		}
 	}
 
