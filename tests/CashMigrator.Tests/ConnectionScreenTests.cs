@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using CashMigrator.Application.Configuration;
 using CashMigrator.Domain;
 using CashMigrator.WinForms;
 using static CashMigrator.Tests.FormatosGridTests;
@@ -17,14 +16,7 @@ public sealed class ConnectionScreenTests : IDisposable
     [Fact]
     public void Choosing_another_empresa_stores_its_restaurante()
     {
-        File.Delete(CashMigratorPaths.LastSessionFilePath);
-        var form = new MainForm(_app.Services);
-        form.Show();
-        // OnLoad docks the Migración screen once the last session has loaded.
-        for (var until = DateTime.UtcNow.AddSeconds(20); !All(form).OfType<MigrationForm>().Any() && DateTime.UtcNow < until;)
-        {
-            System.Windows.Forms.Application.DoEvents();
-        }
+        var form = OpenMainWindow(_app);
 
         // What «Testear API» hands on from a back-office with two empresas.
         form.UpdateCatalogFromApi(new PreflightResult

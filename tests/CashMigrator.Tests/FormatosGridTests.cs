@@ -19,16 +19,8 @@ public sealed class FormatosGridTests : IDisposable
     [Fact]
     public async Task Formats_edited_added_and_deleted_reach_the_profile_and_the_saved_session()
     {
-        File.Delete(CashMigratorPaths.LastSessionFilePath);
-        var form = new MainForm(_app.Services);
-        form.Show();
-        // OnLoad docks the Migración screen once the last session has loaded.
-        DataGridView? grid = null;
-        for (var until = DateTime.UtcNow.AddSeconds(20); grid is null && DateTime.UtcNow < until;
-             grid = All(form).OfType<DataGridView>().FirstOrDefault(g => g.Columns.Count == 3 && g.Columns[1].HeaderText == "Nombre formato"))
-        {
-            System.Windows.Forms.Application.DoEvents();
-        }
+        var form = OpenMainWindow(_app);
+        var grid = All(form).OfType<DataGridView>().Single(g => g.Columns.Count == 3 && g.Columns[1].HeaderText == "Nombre formato");
 
         // Opening the tab shows the mode chosen in Conexión since the window opened.
         All(form).OfType<CheckBox>().Single(c => c.Text.StartsWith("Modo simulación", StringComparison.Ordinal)).Checked = false;
@@ -38,7 +30,7 @@ public sealed class FormatosGridTests : IDisposable
 
         void Type(int column, int row, string text)
         {
-            grid!.CurrentCell = grid[column, row];
+            grid.CurrentCell = grid[column, row];
             grid.BeginEdit(true);
             grid.EditingControl.Text = text;
         }
@@ -46,7 +38,7 @@ public sealed class FormatosGridTests : IDisposable
         string[] Formats() => form.CurrentProfile.FormatosDefinidos.Select(f => f.Nombre + "|" + f.PrefijoDescripcion).ToArray();
 
         Type(2, 1, "Chupi ");
-        grid!.CurrentCell = grid[1, 0];
+        grid.CurrentCell = grid[1, 0];
         Assert.Equal(new[] { "Copa|Copa ", "Chupito|Chupi ", "Combinado|Comb. " }, Formats());
 
         // The last line is where a new format is typed.
@@ -74,6 +66,20 @@ public sealed class FormatosGridTests : IDisposable
         var saved = await load;
         Assert.Equal(new[] { "Copa|Copas ", "Chupito|Chupi ", "Doble|Doble " },
             saved!.FormatosDefinidos.Select(f => f.Nombre + "|" + f.PrefijoDescripcion));
+    }
+
+    /// <summary>The main window on no saved session, once OnLoad has docked the Migración screen.</summary>
+    internal static MainForm OpenMainWindow(AppHarness app)
+    {
+        File.Delete(CashMigratorPaths.LastSessionFilePath);
+        var form = new MainForm(app.Services);
+        form.Show();
+        for (var until = DateTime.UtcNow.AddSeconds(20); !All(form).OfType<MigrationForm>().Any() && DateTime.UtcNow < until;)
+        {
+            System.Windows.Forms.Application.DoEvents();
+        }
+
+        return form;
     }
 
     internal static IEnumerable<Control> All(Control parent) =>
